@@ -1,0 +1,9 @@
+using FM.Update.Extensions;
+
+namespace RfCertificate
+{
+    public interface IRfCertificateExtension : IUpdateExtension
+    {
+        bool ReplaceRfCertificateThumbprint(string thumbprint);
+    }
+}
