@@ -88,7 +88,8 @@ namespace RfCertificate
                     friendlyName = cert.FriendlyName;
                     string thumbprint = cert.Thumbprint;
                     // The thumbprint is written only after the store add succeeds.
-                    ReplaceRfCertificateThumbprint(thumbprint);
+                    if (!ReplaceRfCertificateThumbprint(thumbprint))
+                        resultType = CertificateResultType.ThumbprintNotRecorded;
                 }
                 catch (System.Security.Cryptography.CryptographicException ce)
                 {
@@ -173,9 +174,12 @@ namespace RfCertificate
             var process = new Process { StartInfo = winhttpProcessStartInfo };
             process.Start();
             // Blocks until the tool finishes, so the outcome is logged only after the grant has
-            // run.
+            // run. A nonzero exit code means the grant failed.
             process.WaitForExit();
+            var exitCode = process.ExitCode;
             process.Close();
+            if (exitCode != 0)
+                throw new InvalidOperationException("winhttpcertcfg.exe exited with code " + exitCode);
         }
 
         private static DirectoryInfo GetDirectoryInfo()
@@ -191,6 +195,7 @@ namespace RfCertificate
             InvalidPassword = 1,
             NoAccess = 2,
             PermissionFailed = 3,
+            ThumbprintNotRecorded = 4,
         }
     }
 }

@@ -108,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ReplaceRfCertificateThumbprintWritesTheRowWhenThereIsOne()
+        public void TheThumbprintIsRecordedOnlyWhenTheRowExists()
         {
             var repository = new FmServerRepository();
 
@@ -121,6 +121,7 @@ namespace Tests
             try
             {
                 Assert.False(repository.ReplaceRfCertificateThumbprint("ABC"));
+                Assert.False(extension.Run(logger));
             }
             finally
             {
