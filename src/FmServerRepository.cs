@@ -18,7 +18,7 @@ namespace RfCertificate
                 connection.Open();
                 var query = "update SystemConfiguration set Value = @thumbprint where Id = 'RF.Certificate'";
                 var command = new SqlCommand(query, connection);
-                command.Parameters.AddWithValue("@thumbprint", (object)thumbprint ?? string.Empty);
+                command.Parameters.AddWithValue("@thumbprint", thumbprint ?? string.Empty);
                 // True only when exactly one row changed. Zero rows, meaning no 'RF.Certificate'
                 // entry, gives false.
                 return command.ExecuteNonQuery() == 1;

@@ -86,9 +86,8 @@ namespace RfCertificate
                     log.LogProgress("RF Certificate installed.");
 
                     friendlyName = cert.FriendlyName;
-                    string thumbprint = cert.Thumbprint;
                     // The thumbprint is written only after the store add succeeds.
-                    if (!ReplaceRfCertificateThumbprint(thumbprint))
+                    if (!ReplaceRfCertificateThumbprint(cert.Thumbprint))
                         resultType = CertificateResultType.ThumbprintNotRecorded;
                 }
                 catch (System.Security.Cryptography.CryptographicException ce)
@@ -136,7 +135,7 @@ namespace RfCertificate
                 var query = "update SystemConfiguration set Value = @thumbprint where Id = 'RF.Certificate'";
                 var command = new SqlCommand(query, connection);
                 // A null thumbprint is stored as an empty string rather than a database null.
-                command.Parameters.AddWithValue("@thumbprint", (object)thumbprint ?? string.Empty);
+                command.Parameters.AddWithValue("@thumbprint", thumbprint ?? string.Empty);
                 return command.ExecuteNonQuery() == 1;
             }
         }
@@ -185,8 +184,7 @@ namespace RfCertificate
         private static DirectoryInfo GetDirectoryInfo()
         {
             // The .cer file and winhttpcertcfg.exe are expected beside this assembly.
-            var directoryInfo = Directory.GetParent(Assembly.GetExecutingAssembly().Location);
-            return directoryInfo;
+            return Directory.GetParent(Assembly.GetExecutingAssembly().Location);
         }
 
         private enum CertificateResultType
